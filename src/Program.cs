@@ -11,6 +11,9 @@ namespace Wolink
 {
     class Program
     {
+        // The server's scheme, host and port: WOLINK_SERVER, read each time a URL is built.
+        private static string Server { get { return Environment.GetEnvironmentVariable("WOLINK_SERVER") ?? "https://cn.iot.seeed.cc"; } }
+
         /**
         * 证书验证
         */
@@ -76,7 +79,7 @@ namespace Wolink
 
 
         public bool ClearScreen() {
-            string url = "https://cn.iot.seeed.cc/v1/node/GroveOLED12864I2C0/clear?access_token=YOUR_ACCESS_TOKEN";
+            string url = Server + "/v1/node/GroveOLED12864I2C0/clear?access_token=YOUR_ACCESS_TOKEN";
             // Any response counts as success, even an empty body.
             if (Request(url, "POST", null) != null)
                 return true;
@@ -86,7 +89,7 @@ namespace Wolink
 
         public string GetDuty()
         {
-            string url = "https://cn.iot.seeed.cc/v1/node/GenericPWMOutD0/pwm?access_token=YOUR_ACCESS_TOKEN";
+            string url = Server + "/v1/node/GenericPWMOutD0/pwm?access_token=YOUR_ACCESS_TOKEN";
             string duty = Request(url,"GET",null);
             if (duty != null)
             {
@@ -111,7 +114,7 @@ namespace Wolink
         }
 
         public string GetFreq() {
-            string url = "https://cn.iot.seeed.cc/v1/node/GenericPWMOutD0/pwm?access_token=YOUR_ACCESS_TOKEN";
+            string url = Server + "/v1/node/GenericPWMOutD0/pwm?access_token=YOUR_ACCESS_TOKEN";
             string freq = Request(url, "GET", null);
             if (freq != null)
             {
@@ -133,7 +136,7 @@ namespace Wolink
         }
 
         public bool SetScreenLine1(string value) {
-            string url = string.Format("https://cn.iot.seeed.cc/v1/node/GroveOLED12864I2C0/string/1/1/duty:{0}?access_token=YOUR_ACCESS_TOKEN",value);
+            string url = Server + string.Format("/v1/node/GroveOLED12864I2C0/string/1/1/duty:{0}?access_token=YOUR_ACCESS_TOKEN",value);
             if (Request(url, "POST", null) != null)
                 return true;
             return false;
@@ -141,7 +144,7 @@ namespace Wolink
 
         public bool SetScreenLine2(string value)
         {
-            string url = string.Format("https://cn.iot.seeed.cc/v1/node/GroveOLED12864I2C0/string/2/1/freq:{0}?access_token=YOUR_ACCESS_TOKEN", value);
+            string url = Server + string.Format("/v1/node/GroveOLED12864I2C0/string/2/1/freq:{0}?access_token=YOUR_ACCESS_TOKEN", value);
             if (Request(url, "POST", null) != null)
                 return true;
             return false;
