@@ -70,11 +70,16 @@ namespace Wolink
                 Console.Write(ex.Message);
                 return null;
             }
-            var streamResponse = httpWebResponse.GetResponseStream();
-            Encoding encoding = Encoding.GetEncoding("utf-8");
-            StreamReader reader = new StreamReader(streamResponse, encoding);
-            string resultStr = reader.ReadToEnd();
-            return resultStr;
+            using (httpWebResponse)
+            using (var streamResponse = httpWebResponse.GetResponseStream())
+            {
+                Encoding encoding = Encoding.GetEncoding("utf-8");
+                using (StreamReader reader = new StreamReader(streamResponse, encoding))
+                {
+                    string resultStr = reader.ReadToEnd();
+                    return resultStr;
+                }
+            }
         }
 
 
