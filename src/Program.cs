@@ -126,8 +126,8 @@ namespace Wolink
                 try
                 {
                     var obj = JObject.Parse(freq);
-                    var freq_percent = (float)obj["freq"];
-                    return freq_percent.ToString();
+                    var frequency = (float)obj["freq"];
+                    return frequency.ToString();
                 }
                 catch (Exception ex)
                 {
