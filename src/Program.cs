@@ -76,8 +76,7 @@ namespace Wolink
                 Encoding encoding = Encoding.GetEncoding("utf-8");
                 using (StreamReader reader = new StreamReader(streamResponse, encoding))
                 {
-                    string resultStr = reader.ReadToEnd();
-                    return resultStr;
+                    return reader.ReadToEnd();
                 }
             }
         }
