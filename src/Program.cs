@@ -168,13 +168,11 @@ namespace Wolink
                 var freq = p2.GetFreq();
                 // When a reading fails, its screen line keeps the previous text.
                 if (duty != null) {
-                    var r1 = p1.SetScreenLine1(duty);
-                    Console.WriteLine(r1);
+                    Console.WriteLine(p1.SetScreenLine1(duty));
                 }
                 if(freq != null)
                 {
-                    var r2 = p2.SetScreenLine2(freq);
-                    Console.WriteLine(r2);
+                    Console.WriteLine(p2.SetScreenLine2(freq));
                 }
                 // Each cycle takes 2 s plus the time of all four requests.
                 Thread.Sleep(2000);
